@@ -88,7 +88,7 @@ namespace Taltebex.S3FileTransfer
 			return null;
 		}
 		/// <summary>
-		/// Returns TDE for the specific description file IF found in tsCompleted or tsPaused state
+		/// Returns TDE for the specific description file IF found finished (Completed or Failed) or in Paused state
 		/// </summary>
 		public TransferDescription FindDescriptionFileFinishedOrPaused(string fn)
 		{
@@ -101,7 +101,7 @@ namespace Taltebex.S3FileTransfer
 						if (td.DescriptionFile.Equals(fn))
 						{
 							// Paused transfers count here even though they are not Finished.
-							if (td.Finished || td.State == TransferDescription.TransferStates.tsPaused)
+							if (td.Finished || td.State == TransferDescription.TransferStates.Paused)
 							{
 								return td;
 							}

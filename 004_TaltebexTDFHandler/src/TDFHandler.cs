@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Taltebex.S3FileTransfer;
 using System.IO;
-using BBLogLibraryCore;
+using BBLog = System.Log;
 using System.Threading;
 using System.Reflection;
 using System.Configuration;
@@ -381,7 +381,7 @@ namespace Taltebex.TDFHandler
                                 else
                                 {
                                     BBLog.Warning(MethodBase.GetCurrentMethod(), "The file {0} is NOT valid. Skipped.", newFile);
-                                    MoveFile(newFile, failedFolder);
+                                    MoveFile(newFileInProgress, failedFolder);
                                     td.DescriptionFile = Path.Combine(failedFolder, Path.GetFileName(td.DescriptionFile));
                                 }
                             }
