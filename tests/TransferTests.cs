@@ -38,8 +38,8 @@ namespace Backend.Tests
         {
             TransferDescription td = Describe(TestSupport.Bucket);
 
-            s3ft.UploadFile(td);
             td.State = States.Paused;
+            s3ft.UploadFile(td);
             TestSupport.WaitUntil(() => td.Parts.Count == 3);
             Thread.Sleep(500);
 
@@ -74,8 +74,8 @@ namespace Backend.Tests
             TransferDescription td = Describe(TestSupport.Bucket);
             TransferDescription neverStarted = Describe(TestSupport.Bucket, 10);
 
-            s3ft.UploadFile(td);
             td.State = States.Paused;
+            s3ft.UploadFile(td);
             TestSupport.WaitUntil(() => td.Parts.Count == 3);
             s3ft.AbortUpload(td);
             s3ft.AbortUpload(neverStarted);

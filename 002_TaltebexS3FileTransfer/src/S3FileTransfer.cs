@@ -28,11 +28,11 @@ namespace Taltebex.S3FileTransfer
         }
 
         /// <summary>
-        /// Starts the upload of td.Source to td.Bucket/td.Key on td.s3Client and returns at once.
+        /// Starts the upload of td.Source to td.Bucket/td.Key on td.s3Client and returns at once. A
+        /// td that is Paused starts its upload and waits.
         /// </summary>
         public void UploadFile(TransferDescription td)
         {
-            td.State = TransferDescription.TransferStates.WorkInProgress;
             new Thread(() => Upload(td)) { IsBackground = true }.Start();
         }
 
