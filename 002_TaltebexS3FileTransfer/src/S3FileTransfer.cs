@@ -136,25 +136,24 @@ namespace Taltebex.S3FileTransfer
                 part.Thread.Join();
             }
 
-            string uploadId;
+            // Held until the abort is done, so a second caller returns only once it is.
             lock (td)
             {
-                uploadId = td.UploadId;
-                td.UploadId = null;
-            }
-            if (uploadId == null)
-            {
-                return;
-            }
+                if (td.UploadId == null)
+                {
+                    return;
+                }
 
-            try
-            {
-                td.s3Client.AbortMultipartUpload(new AbortMultipartUploadRequest { BucketName = td.Bucket, Key = td.Key, UploadId = uploadId });
-                Log.Info(MethodBase.GetCurrentMethod(), "Upload of {0} aborted", td.Source);
-            }
-            catch (Exception ex)
-            {
-                Log.Exception(MethodBase.GetCurrentMethod(), ex);
+                try
+                {
+                    td.s3Client.AbortMultipartUpload(new AbortMultipartUploadRequest { BucketName = td.Bucket, Key = td.Key, UploadId = td.UploadId });
+                    Log.Info(MethodBase.GetCurrentMethod(), "Upload of {0} aborted", td.Source);
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(MethodBase.GetCurrentMethod(), ex);
+                }
+                td.UploadId = null;
             }
         }
     }
