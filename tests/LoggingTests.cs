@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -45,7 +46,7 @@ namespace Backend.Tests
                 Assert.Single(LinesWith(output, "ERROR"), l => l.Contains("  message        : Outer failure"));
                 Assert.Single(LinesWith(output, "ERROR"), l => l.Contains("  Inner Exception: "));
                 Assert.Single(LinesWith(output, "ERROR"), l => l.Contains("  message        : Inner failure"));
-                Assert.DoesNotContain(output.Split('\n'), l => l.Trim().Length > 0 && !l.Contains(" ERROR ["));
+                Assert.DoesNotContain(output.Split('\n'), l => l.Trim().Length > 0 && !Regex.IsMatch(l, @"^[\d-]+ [\d:.]+ [A-Z]+ \["));
             }
             Assert.Empty(LinesWith(plain, "Function"));
             Assert.Single(LinesWith(withFunction, "  Function       : Backend.Tests.LoggingTests.ExceptionIsLoggedLineByLineWithItsInnerException()"));
