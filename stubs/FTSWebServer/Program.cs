@@ -298,17 +298,18 @@ namespace FTSWebServer
                 case "NotifyUploadByURLComplete":
                 case "NotifyUploadByURLCancel":
                     {
-                        Node node = operation.StartsWith("Notify") ? FindFile(path) : Find(path);
+                        bool notify = operation.StartsWith("Notify");
+                        Node node = notify ? FindFile(path) : Find(path);
                         if (node == null || !node.Uploading)
                         {
-                            return operation.StartsWith("Notify") ? null : "1";
+                            return notify ? null : "1";
                         }
                         if (operation.Contains("Cancel"))
                         {
                             nodes.Remove(node.Path);
                         }
                         node.Uploading = false;
-                        return operation.StartsWith("Notify") ? null : "0";
+                        return notify ? null : "0";
                     }
                 case "GetURLUpload":
                 case "GetURLDownload":
