@@ -120,5 +120,34 @@ namespace Backend.Tests
             Assert.Contains("] Simulated Exception ocurred:", simulated);
             Assert.Contains("] Exception ocurred:", again);
         }
+
+        [Fact]
+        public void ExceptionsFromTwoThreadsAreLoggedWhole()
+        {
+            Exception ex = new InvalidOperationException("Whole");
+            string output = TestSupport.ReadStandardError(() =>
+            {
+                Thread[] threads = Enumerable.Range(1, 2).Select(n => new Thread(() =>
+                {
+                    Log.SetThreadName("Logger {0}", n);
+                    for (int i = 0; i < 300; i++)
+                    {
+                        LogSys.LogException(ex);
+                    }
+                })).ToArray();
+                Array.ForEach(threads, t => t.Start());
+                Array.ForEach(threads, t => t.Join());
+            });
+
+            // Each entry is five lines: the header, then message, Source, StackTrace and Target Site.
+            string[] lines = LinesWith(output, "[Logger ");
+            Assert.Equal(2 * 300 * 5, lines.Length);
+            for (int i = 0; i < lines.Length; i += 5)
+            {
+                string thread = Regex.Match(lines[i], @"\[Logger \d\]").Value;
+                Assert.EndsWith("Exception ocurred:", lines[i]);
+                Assert.All(lines.Skip(i).Take(5), l => Assert.Contains(thread, l));
+            }
+        }
     }
 }

@@ -113,5 +113,31 @@ namespace Backend.Tests
             Assert.Same(completed, tds.FindSourceFinished(completed.Source));
             Assert.Null(tds.FindSourceFinished(running.Source));
         }
+
+        [Fact]
+        public void CountAndPartLookupRunWhileTransfersAreAddedAndRemoved()
+        {
+            TransferDescription first = Describe(TestSupport.Bucket, 10);
+            TransferDescriptions tds = s3ft.TransferDescriptions;
+            Thread changer = new Thread(() =>
+            {
+                for (int i = 0; i < 300; i++)
+                {
+                    TransferDescription td = tds.CreateDescription(first.DescriptionFile);
+                    if (i % 2 == 0)
+                    {
+                        tds.Remove(td);
+                    }
+                }
+            });
+
+            changer.Start();
+            while (changer.IsAlive)
+            {
+                Assert.Null(tds.FindPartByUploadIdAndPartNum("none", 1));
+                Assert.Equal(0, tds.GetActiveThreadsNumber());
+            }
+            changer.Join();
+        }
     }
 }

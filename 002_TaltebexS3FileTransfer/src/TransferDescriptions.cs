@@ -30,6 +30,17 @@ namespace Taltebex.S3FileTransfer
 			return td;
 		}
 
+		/// <summary>
+		/// Removes a description under the same lock that the searches take.
+		/// </summary>
+		public new bool Remove(TransferDescription td)
+		{
+			lock (this)
+			{
+				return base.Remove(td);
+			}
+		}
+
         /// <summary>
         /// Lets me find any uploader or downloader associated with what is described by a description file name.
 		/// Will not return finished TDs. Use FindDescriptionFileFinished for that purpose.
@@ -170,18 +181,21 @@ namespace Taltebex.S3FileTransfer
         /// </summary>
         public Part FindPartByUploadIdAndPartNum(string id, long partNum)
 		{
-			// Unlike the Find methods this walks the list without lock(this), so a concurrent Add
-			// can make the enumerator throw InvalidOperationException, and nothing here catches
-			// it.
-			foreach (TransferDescription td in this)
+			lock (this)   // otherwise a td might be added or removed while we are searching
 			{
-				if (td.Parts != null)
+				foreach (TransferDescription td in this)
 				{
-					foreach (Part part in td.Parts)
+					if (td.Parts != null)
 					{
-						if (part.UploadId == id && part.PartNum == partNum)
+						lock (td.Parts)
 						{
-							return part;
+							foreach (Part part in td.Parts)
+							{
+								if (part.UploadId == id && part.PartNum == partNum)
+								{
+									return part;
+								}
+							}
 						}
 					}
 				}
@@ -196,11 +210,14 @@ namespace Taltebex.S3FileTransfer
         public int GetActiveThreadsNumber()
         {
             int res = 0;
-            // Also iterates without lock(this); each transfer's parts are locked one at a time, so
-            // the total is not a single snapshot across transfers.
-            foreach (TransferDescription td in this)
+            // Each transfer's parts are locked one at a time, so the total is not a single
+            // snapshot across transfers.
+            lock (this)
             {
-                res += GetActiveThreadsNumber(td);
+                foreach (TransferDescription td in this)
+                {
+                    res += GetActiveThreadsNumber(td);
+                }
             }
             return res;
         }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace System
 {
@@ -12,7 +13,7 @@ namespace System
 	/// </summary>
 	public sealed class LogSys
 	{
-		private static object locker;
+		private static object locker = new Object();
 
 		public static unsafe void LogInfo(String message)
 		{
@@ -506,22 +507,28 @@ namespace System
 			String strLog = null;
 
 			Lock();
+			try
+			{
+				// When the native side reports the exception as simulated, the text is prefixed with
+				// "Simulated ".
+				bool checkIfSimulate = NativeMethods.IsThisExceptionSimulated(true);
 
-			// When the native side reports the exception as simulated, the text is prefixed with
-			// "Simulated ".
-			bool checkIfSimulate = NativeMethods.IsThisExceptionSimulated(true);
+				strLog = "";
+				String strSimulate = checkIfSimulate ? "Simulated " : "";
+				strLog = String.Format("{0}Exception ocurred:\n", strSimulate);
+				strLog += "  Function       : " + funct + "()\n";
 
-			strLog = "";
-			String strSimulate = checkIfSimulate ? "Simulated " : "";
-			strLog = String.Format("{0}Exception ocurred:\n", strSimulate);
-			strLog += "  Function       : " + funct + "()\n";
+				// The inner exception chain is followed to its end, each one below an "Inner
+				// Exception:" header.
+				strLog += RecursiveLogException(exeption);
 
-			// The inner exception chain is followed to its end, each one below an "Inner
-			// Exception:" header.
-			strLog += RecursiveLogException(exeption);
-
-			// The multi-line text is logged as separate error entries, one per non-blank line.
-			LogErrorSequence(strLog);
+				// The multi-line text is logged as separate error entries, one per non-blank line.
+				LogErrorSequence(strLog);
+			}
+			finally
+			{
+				Unlock();
+			}
 		}
 
 		public static void LogException(System.Exception exeption)
@@ -529,16 +536,22 @@ namespace System
 			String strLog = null;
 
 			Lock();
+			try
+			{
+				bool checkIfSimulate = NativeMethods.IsThisExceptionSimulated(true);
 
-			bool checkIfSimulate = NativeMethods.IsThisExceptionSimulated(true);
+				strLog = "";
+				String strSimulate = checkIfSimulate ? "Simulated " : "";
+				strLog = String.Format("{0}Exception ocurred:\n", strSimulate);
 
-			strLog = "";
-			String strSimulate = checkIfSimulate ? "Simulated " : "";
-			strLog = String.Format("{0}Exception ocurred:\n", strSimulate);
+				strLog += RecursiveLogException(exeption);
 
-			strLog += RecursiveLogException(exeption);
-
-			LogErrorSequence(strLog);
+				LogErrorSequence(strLog);
+			}
+			finally
+			{
+				Unlock();
+			}
 		}
 
 		public static unsafe void LogWebLogin(String tsAddress, String userName, String eMail, String accountId, String sessionId,
@@ -680,9 +693,12 @@ namespace System
 				locker = new Object();  // code may call lock before the service side Constructor is called
 			}
 
-			lock (locker)	//Lock object for multiple thread synchronization
-			{
-			}
+			Monitor.Enter(locker);	//Lock object for multiple thread synchronization, held until Unlock
+		}
+
+		private static void Unlock()
+		{
+			Monitor.Exit(locker);
 		}
 	}
 }

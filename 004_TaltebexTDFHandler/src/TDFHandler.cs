@@ -244,10 +244,12 @@ namespace Taltebex.TDFHandler
 
                                     if (td.DeleteTDFOnSuccess)
                                     {
+                                        // The description is dropped only once its file is gone,
+                                        // so a failed delete is tried again on the next pass.
                                         try
                                         {
-                                            s3ft.TransferDescriptions.Remove(td);
                                             File.Delete(td.DescriptionFile);
+                                            s3ft.TransferDescriptions.Remove(td);
                                         }
                                         catch (Exception)
                                         {
