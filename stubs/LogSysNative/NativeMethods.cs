@@ -1,5 +1,5 @@
 // Stand-in for the native LogSys logging library, a Windows DLL that can't be had here. It has the
-// entry points that System.LogSys (003_System/src/LogSys.NET.cs) calls and writes each log entry as
+// entry points that System.LogSys (System.LogSys/src/LogSys.NET.cs) calls and writes each log entry as
 // one line to standard error. Screenshots, window selection and problem reports have no screen or
 // mail service here: they only write a line saying what was asked.
 using System.Reflection;
