@@ -110,7 +110,7 @@ namespace System
 				IntPtr iValue = Marshal.StringToHGlobalUni(value);
 				IntPtr iMessage = Marshal.StringToHGlobalUni(message);
 				// Any nonzero native result counts as success.
-				result = !(NativeMethods.LogUserAttrAtMsgInfo((char*) iName.ToPointer(), (char*) iValue.ToPointer(), (char*) iMessage.ToPointer()) == 0) ? true : false;
+				result = NativeMethods.LogUserAttrAtMsgInfo((char*) iName.ToPointer(), (char*) iValue.ToPointer(), (char*) iMessage.ToPointer()) != 0;
 				Marshal.FreeHGlobal(iName);
 				Marshal.FreeHGlobal(iValue);
 				Marshal.FreeHGlobal(iMessage);
@@ -150,7 +150,7 @@ namespace System
 				IntPtr iName = Marshal.StringToHGlobalUni(name);
 				IntPtr iValue = Marshal.StringToHGlobalUni(value);
 				IntPtr iMessage = Marshal.StringToHGlobalUni(message);
-				result = !(NativeMethods.LogUserAttrAtMsgWarning((char*) iName.ToPointer(), (char*) iValue.ToPointer(), (char*) iMessage.ToPointer()) == 0) ? true : false;
+				result = NativeMethods.LogUserAttrAtMsgWarning((char*) iName.ToPointer(), (char*) iValue.ToPointer(), (char*) iMessage.ToPointer()) != 0;
 				Marshal.FreeHGlobal(iName);
 				Marshal.FreeHGlobal(iValue);
 				Marshal.FreeHGlobal(iMessage);
@@ -188,7 +188,7 @@ namespace System
 				IntPtr iName = Marshal.StringToHGlobalUni(name);
 				IntPtr iValue = Marshal.StringToHGlobalUni(value);
 				IntPtr iMessage = Marshal.StringToHGlobalUni(message);
-				result = !(NativeMethods.LogUserAttrAtMsgError((char*) iName.ToPointer(), (char*) iValue.ToPointer(), (char*) iMessage.ToPointer()) == 0) ? true : false;
+				result = NativeMethods.LogUserAttrAtMsgError((char*) iName.ToPointer(), (char*) iValue.ToPointer(), (char*) iMessage.ToPointer()) != 0;
 				Marshal.FreeHGlobal(iName);
 				Marshal.FreeHGlobal(iValue);
 				Marshal.FreeHGlobal(iMessage);
@@ -308,66 +308,57 @@ namespace System
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool SetSessionPerThread([MarshalAs(UnmanagedType.U1)] bool value )
 		{
-			bool result = NativeMethods.SetSessionPerThread(value);
-			return result;
+			return NativeMethods.SetSessionPerThread(value);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool SetSessionPerModule([MarshalAs(UnmanagedType.U1)] bool value )
 		{
-			bool result = NativeMethods.SetSessionPerModule(value);
-			return result;
+			return NativeMethods.SetSessionPerModule(value);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool ReportProblem(UInt32 option)
 		{
 			// Only the option varies; the other five arguments are always zero here.
-			bool result = NativeMethods.LogSysReportProblem(option, 0, 0, 0, 0, 0);
-			return result;
+			return NativeMethods.LogSysReportProblem(option, 0, 0, 0, 0, 0);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool ReportProblem( )
 		{
-			bool result = ReportProblem(0);
-			return result;
+			return ReportProblem(0);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool ManualReport(UInt32 minutes)
 		{
 			// Uses option 0 with noEmail and noPCInfo both set to 1.
-			bool result = ManualReport(0,minutes,1, 1);
-			return result;
+			return ManualReport(0,minutes,1, 1);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool ManualReport(UInt32 option, UInt32 minutes, Int32 noEmail, Int32 noPCInfo)
 		{
-			bool result = NativeMethods.LogSysManualReport(option, minutes, noEmail, noPCInfo);
-			return result;
+			return NativeMethods.LogSysManualReport(option, minutes, noEmail, noPCInfo);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool IsCurrentlyLoggingMessages()
 		{
-			bool result = NativeMethods.IsCurrentlyLoggingMessages();
-			return result;
+			return NativeMethods.IsCurrentlyLoggingMessages();
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool WasLoggingInitialisedAtStartup()
 		{
-			bool result = NativeMethods.WasLoggingInitialisedAtStartup();
-			return result;
+			return NativeMethods.WasLoggingInitialisedAtStartup();
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool WillLoggingBeInitialisedAtNextStartup()
 		{
-			bool result = NativeMethods.WillLoggingBeInitialisedAtNextStartup();
-			return result;
+			return NativeMethods.WillLoggingBeInitialisedAtNextStartup();
 		}
 
 		public static void StartLoggingMessages()
@@ -502,7 +493,7 @@ namespace System
 			StackTrace(200);
 		}
 
-		public static void LogException(String funct, System.Exception exeption)
+		public static void LogException(String funct, System.Exception exception)
 		{
 			String strLog = null;
 
@@ -513,14 +504,13 @@ namespace System
 				// "Simulated ".
 				bool checkIfSimulate = NativeMethods.IsThisExceptionSimulated(true);
 
-				strLog = "";
 				String strSimulate = checkIfSimulate ? "Simulated " : "";
 				strLog = String.Format("{0}Exception ocurred:\n", strSimulate);
 				strLog += "  Function       : " + funct + "()\n";
 
 				// The inner exception chain is followed to its end, each one below an "Inner
 				// Exception:" header.
-				strLog += RecursiveLogException(exeption);
+				strLog += RecursiveLogException(exception);
 
 				// The multi-line text is logged as separate error entries, one per non-blank line.
 				LogErrorSequence(strLog);
@@ -531,7 +521,7 @@ namespace System
 			}
 		}
 
-		public static void LogException(System.Exception exeption)
+		public static void LogException(System.Exception exception)
 		{
 			String strLog = null;
 
@@ -540,11 +530,10 @@ namespace System
 			{
 				bool checkIfSimulate = NativeMethods.IsThisExceptionSimulated(true);
 
-				strLog = "";
 				String strSimulate = checkIfSimulate ? "Simulated " : "";
 				strLog = String.Format("{0}Exception ocurred:\n", strSimulate);
 
-				strLog += RecursiveLogException(exeption);
+				strLog += RecursiveLogException(exception);
 
 				LogErrorSequence(strLog);
 			}
@@ -610,8 +599,7 @@ namespace System
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool GetEnableLogging()
 		{
-			bool result = NativeMethods.GetEnableLogging();
-			return result;
+			return NativeMethods.GetEnableLogging();
 		}
 
 		public static void SwitchLogging([MarshalAs(UnmanagedType.U1)] bool bvalue)
@@ -627,8 +615,7 @@ namespace System
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool GetAutostartState()
 		{
-			bool result = NativeMethods.GetAutostartState();
-			return result;
+			return NativeMethods.GetAutostartState();
 		}
 
 		/// <summary>
@@ -643,9 +630,7 @@ namespace System
 		/// </summary>
 		private static String RecursiveLogException(Exception exception)
 		{
-			String strLog = null;
-
-			strLog = "";
+			String strLog = "";
 			// Labels are padded to the same width so the values line up in the log.
 			strLog += "  message        : " + exception.Message + "\n";
 			strLog += "  Source         : " + exception.Source + "\n";
@@ -665,14 +650,11 @@ namespace System
 		{
 			// singleline log because we don't want a newline to break the logging sequence
 
-			Char[] x = null;
-			x = new Char[2];
-			x[0] = '\r';
-			x[1] = '\n';
+			Char[] lineBreaks = { '\r', '\n' };
 
 			// Removing '\r' first keeps a Windows line break from producing an extra empty entry:
 			// "a\r\nb" becomes ["a", "b"] instead of ["a", "", "b"].
-			String[] lines = errorSequence.Replace("\r", "").Split(x);
+			String[] lines = errorSequence.Replace("\r", "").Split(lineBreaks);
 
 			for(int i = 0; i < lines.Length; ++i)
 			{
