@@ -528,8 +528,8 @@ namespace Taltebex.TDFHandler
                     }
                     // The counter keeps rising until a free name is found; D2 only sets a minimum
                     // width, so 100 and above still format correctly.
-                    string _filename = string.Format("{0}_{1:D2}{2}", filename, ++count, extension);
-                    destFile = Path.Combine(destFolder, _filename);
+                    string numberedName = string.Format("{0}_{1:D2}{2}", filename, ++count, extension);
+                    destFile = Path.Combine(destFolder, numberedName);
                 }
             }
             catch (Exception ex)
